@@ -152,7 +152,7 @@ namespace BDNukes
             CelestialBody thisBody = FlightGlobals.currentMainBody;
             // Without a current main body there is nothing to anchor to, and nothing is created.
             if (thisBody == null) return;
-            NukeAssets.Init();
+            NukeAssets.RebuildTextures();
             float spawnLod = NukeFXManager.LODScale();
             GameObject go = new GameObject("BDNukes_Detonation");
             try
@@ -2296,7 +2296,7 @@ namespace BDNukes
                 renderer.minParticleSize = 0f;
                 renderer.maxParticleSize = 100f;
                 renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-                // The renderer starts disabled; SetVisible switches it.
+                // The renderer starts disabled; Begin switches it on with the first emission.
                 renderer.enabled = false;
 
                 buf = new ParticleSystem.Particle[n];
@@ -2346,6 +2346,7 @@ namespace BDNukes
                 if (!spawned)
                 {
                     spawned = true;
+                    SetVisible(true);
                     ps.Play();
                     var emit = new ParticleSystem.EmitParams
                     {

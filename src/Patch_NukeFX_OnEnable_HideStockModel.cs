@@ -1,5 +1,6 @@
 using BDArmory.FX;
 using HarmonyLib;
+using UnityEngine;
 
 namespace BDNukes
 {
@@ -11,6 +12,11 @@ namespace BDNukes
     {
         static void Postfix(NukeFX __instance)
         {
+            // BDArmory reuses NukeFX objects, so the stock model is shown again when the cinematic
+            // doesn't replace it.
+            bool hide = NukeSettings.Current.enabled && NukeSettings.Current.replaceStockVisuals;
+            foreach (Renderer r in __instance.GetComponentsInChildren<Renderer>(true))
+                r.enabled = !hide;
         }
     }
 }

@@ -110,7 +110,7 @@ namespace BDArmory.FX
         private float lastValidAtmDensity;
         private float EMPRadius = 100f;
         float yieldKt, delay, startTime;
-        bool emp, started;
+        bool emp, blastStarted;
         List<NukeHitEvent> events;
 
         /// <summary>The stock model and sound names this blast would show and play.</summary>
@@ -143,7 +143,7 @@ namespace BDArmory.FX
             fx.delay = delay;
             fx.emp = emp;
             fx.startTime = Time.time;
-            fx.started = false;
+            fx.blastStarted = false;
             fx.Executed.Clear();
             fx.StockVisuals.Clear();
             foreach (string s in new[] { blastSound, flashModel, shockModel, blastModel, plumeModel, debrisModel, ModelPath, soundPath })
@@ -164,16 +164,16 @@ namespace BDArmory.FX
             float density = body == null ? 0f : (float)FlightGlobals.getAtmDensity(
                 FlightGlobals.getStaticPressure(Position), FlightGlobals.getExternalTemperature(Position, body), body);
             if (density > 0f) lastValidAtmDensity = density;
-            EMPRadius = 100f * Mathf.Sqrt(Mathf.Max(1f, yieldKt));
+            EMPRadius = 1000f * Mathf.Sqrt(Mathf.Max(1f, yieldKt));
         }
 
         private void FixedUpdate()
         {
             float elapsed = Time.time - startTime - delay;
             if (elapsed < 0f) return;
-            if (!started)
+            if (!blastStarted)
             {
-                started = true;
+                blastStarted = true;
                 events = ProcessingBlastSphere();
                 if (emp) CalculateEMPEvent();
             }
