@@ -125,7 +125,7 @@ namespace UnityEngine
             return Normalized(new Quaternion(c.x, c.y, c.z, 1f + d));
         }
 
-        static Quaternion Normalized(Quaternion q)
+        internal static Quaternion Normalized(Quaternion q)
         {
             float m = Mathf.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w);
             return new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);

@@ -186,7 +186,9 @@ namespace UnityEngine
         private Transform parentTransform;
         internal readonly List<Transform> children = new List<Transform>();
         public Vector3 localPosition { get; set; }
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
+        private Quaternion rot = Quaternion.identity;
+        // Kept normalised, as the engine does.
+        public Quaternion localRotation { get => rot; set => rot = Quaternion.Normalized(value); }
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent => parentTransform;

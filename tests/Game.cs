@@ -33,16 +33,20 @@ namespace BDNukes.Tests
             Host.Step();
         }
 
-        /// <summary>A fresh flight over a body with an oxygen atmosphere, flat land at 100 m and
-        /// sea east of longitude 10, with the shipped settings only.</summary>
-        public static CelestialBody Flight(Func<double, double, double> terrain = null, string biome = "Grasslands")
+        /// <summary>A fresh flight, with an empty save and the shipped settings only, over a body
+        /// with an oxygen atmosphere: land 100 m high west of longitude 10, sea (300 m deep) east of it.</summary>
+        public static CelestialBody Flight(string biome = "Grasslands")
         {
             Start();
+            HighLogic.LoadScene(GameScenes.MAINMENU);
+            HighLogic.CurrentGame = new ConfigNode("GAME");
             if (File.Exists(NukeSettings.UserFile)) File.Delete(NukeSettings.UserFile);
             NukeSettings.Reload();
+            BDArmory.Utils.GUIUtils.PointerOverWindow = false;
+            TimeWarp.CurrentRate = 1f;
             HighLogic.LoadScene(GameScenes.FLIGHT);
             var body = new GameObject("Kerbin").AddComponent<CelestialBody>();
-            body.terrain = terrain ?? ((lat, lon) => lon > 10 ? -500 : 100);
+            body.terrain = (lat, lon) => lon > 10 ? -300 : 100;
             body.pqsController = new PQS();
             body.biome = (lat, lon) => biome;
             var sun = new GameObject("Sun").AddComponent<CelestialBody>();
@@ -51,5 +55,32 @@ namespace BDNukes.Tests
             FlightGlobals.currentMainBody = body;
             return body;
         }
+
+        public static CelestialBody Body => FlightGlobals.currentMainBody;
+
+        /// <summary>A world position at latitude and longitude (degrees) and altitude above sea level.</summary>
+        public static Vector3 At(double lat, double lon, double alt) => Body.GetWorldSurfacePosition(lat, lon, alt);
+
+        /// <summary>A vessel with one part, at a latitude, longitude and altitude.</summary>
+        public static Vessel Spawn(string part, double lat = 0, double lon = 0, double alt = 100, string name = null) =>
+            Vessel.Spawn(name ?? part, Body, lat, lon, alt, part);
+
+        /// <summary>BDArmory's NukeFX.CreateExplosion as a nuke calls it, with stock models and sound.</summary>
+        public static void Explode(Vector3 pos, float yield = 20f, bool emp = false, Part nukePart = null, float blastRadius = 1200f) =>
+            BDArmory.FX.NukeFX.CreateExplosion(pos, BDArmory.FX.ExplosionSourceType.Missile, "Test", "Test Nuke", 0f, blastRadius, yield, yield,
+                emp, "boom", "flash", "shock", "blast", "plume", "debris", "model", "sound", nukePart, null, Vector3.zero, false);
+
+        /// <summary>BDModuleNuke.Detonate on a part, as BDArmory's fire or a fuze calls it.</summary>
+        public static void Detonate(Part p)
+        {
+            foreach (PartModule m in p.Modules)
+                if (m.moduleName == "BDModuleNuke") m.GetType().GetMethod("Detonate").Invoke(m, null);
+        }
+
+        public static NukeCinematic Cinematic => Host.FindAll<NukeCinematic>().Find(c => c != null);
+
+        /// <summary>A private field of a mod object, for what the mod keeps to itself.</summary>
+        public static T Private<T>(object o, string field) =>
+            (T)o.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(o);
     }
 }
