@@ -129,7 +129,7 @@ namespace BDNukes
 
         private void RestoreCamera()
         {
-            if (shakenTransform != null && appliedShake != Quaternion.identity)
+            if (shakenTransform != null)
                 shakenTransform.localRotation = shakenTransform.localRotation * Quaternion.Inverse(appliedShake);
             appliedShake = Quaternion.identity;
         }

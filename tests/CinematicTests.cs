@@ -81,8 +81,7 @@ namespace BDNukes.Tests
             int cracks = Host.FindAll<AudioSource>().Sum(a => a.played.Count(c => c == NukeAssets.Crack));
             Assert.Equal(1, cracks);
             Host.Run(20f, 0.25f);
-            // Restored to within Unity's quaternion equality (about 0.16 degrees).
-            Assert.True(Angle(cam.localRotation) < 0.25f);
+            Assert.True(Angle(cam.localRotation) < 0.01f);
         }
 
         // Job 4: the part's style and explicit values win over the resolver; auto takes the biome's dust.
