@@ -177,14 +177,13 @@ namespace BDArmory.FX
                 events = ProcessingBlastSphere();
                 if (emp) CalculateEMPEvent();
             }
-            bool pending = false;
-            foreach (NukeHitEvent e in events)
-            {
-                if (Executed.Contains(e) || e.TimeToImpact > elapsed) { pending |= !Executed.Contains(e); continue; }
-                Executed.Add(e);
-                ExecutePartBlastEvent((PartNukeHitEvent)e);
-            }
-            if (!pending) gameObject.SetActive(false);
+            foreach (NukeHitEvent e in events.ToArray())
+                if (e.TimeToImpact <= elapsed)
+                {
+                    events.Remove(e);
+                    ExecutePartBlastEvent((PartNukeHitEvent)e);
+                }
+            if (events.Count == 0) gameObject.SetActive(false);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -205,6 +204,7 @@ namespace BDArmory.FX
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void ExecutePartBlastEvent(PartNukeHitEvent eventToExecute)
         {
+            Executed.Add(eventToExecute);
             Part p = eventToExecute.Part;
             if (p == null || p.rb == null) return;
             Vector3 away = (p.transform.position - Position).normalized;
