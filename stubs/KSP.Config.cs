@@ -35,6 +35,7 @@ public class ConfigNode
         return null;
     }
 
+    public bool RemoveValue(string key) => values.RemoveAll(kv => kv.Key == key) > 0;
     public string[] GetValues(string key) => values.FindAll(kv => kv.Key == key).ConvertAll(kv => kv.Value).ToArray();
     public bool HasValue(string key) => GetValue(key) != null;
     public ConfigNode GetNode(string nodeName) => nodes.Find(n => n.name == nodeName);
