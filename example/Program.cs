@@ -16,6 +16,7 @@ static class Program
     {
         string root = FindRoot();
         Host.Echo = false;
+        UnityEngine.Random.InitState(2026);
         Host.StartGame(new[] { Path.Combine(root, "GameData"), Path.Combine(root, "example", "parts") }, "BDNukes");
         Console.WriteLine("== Game start, main menu, editor");
         HighLogic.LoadScene(GameScenes.MAINMENU);

@@ -188,8 +188,6 @@ public class PartModule : MonoBehaviour
 public class PartModuleList : IEnumerable<PartModule>
 {
     internal readonly List<PartModule> list = new List<PartModule>();
-    public int Count => list.Count;
-    public PartModule this[int i] => list[i];
     public IEnumerator<PartModule> GetEnumerator() => list.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

@@ -193,8 +193,6 @@ namespace UnityEngine
 
         public Transform parent => parentTransform;
         internal Transform Root => parentTransform == null ? this : parentTransform.Root;
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
 
         public Vector3 position
         {
@@ -215,7 +213,6 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
         public Vector3 InverseTransformPoint(Vector3 p) => Unscale(Quaternion.Inverse(rotation) * (p - position), lossyScale);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         static Vector3 Unscale(Vector3 v, Vector3 s) => new Vector3(v.x / s.x, v.y / s.y, v.z / s.z);
@@ -289,8 +286,6 @@ namespace StandIn
             Log.Add(line);
             if (Echo) Console.WriteLine(line);
         }
-
-        public static IEnumerable<GameObject> Objects => gameObjects.ToArray();
 
         public static GameObject Find(string name)
         {

@@ -33,13 +33,6 @@ namespace UnityEngine
         internal override Bounds LocalBounds => new Bounds(center, size);
     }
 
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        internal override Bounds LocalBounds => new Bounds(center, Vector3.one * (2f * radius));
-    }
-
     public class CapsuleCollider : Collider
     {
         public Vector3 center { get; set; }

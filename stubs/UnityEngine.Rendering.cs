@@ -80,7 +80,6 @@ namespace UnityEngine
             }
         }
         public void SetPixels(Color[] colors) { pixels = (Color[])colors.Clone(); }
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
@@ -179,7 +178,6 @@ namespace UnityEngine
         readonly List<Particle> particles = new List<Particle>();
         internal readonly Dictionary<string, object> settings = new Dictionary<string, object>();
         internal int maxParticles = 1000;
-        public bool isPlaying { get; private set; }
         public int particleCount => particles.Count;
 
         public MainModule main => new MainModule { ps = this };
@@ -191,11 +189,10 @@ namespace UnityEngine
 
         internal void Set(string key, object value) { settings[key] = value; }
 
-        public void Play() { isPlaying = true; }
+        public void Play() { }
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
-            isPlaying = false;
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) particles.Clear();
         }
 
@@ -280,7 +277,7 @@ namespace UnityEngine
         {
             internal ParticleSystem ps;
             public bool enabled { set => ps.Set("emission", value); }
-            public MinMaxCurve rateOverTime { get => (MinMaxCurve)ps.settings[nameof(rateOverTime)]; set => ps.Set(nameof(rateOverTime), value); }
+            public MinMaxCurve rateOverTime { set => ps.Set(nameof(rateOverTime), value); }
         }
 
         public struct ShapeModule
@@ -334,18 +331,11 @@ namespace UnityEngine
     public sealed class AudioClip : Object
     {
         float[] data;
-        public int samples => data.Length;
-        public int frequency { get; private set; }
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, data = new float[lengthSamples * channels], frequency = frequency };
+            new AudioClip { name = name, data = new float[lengthSamples * channels] };
         public bool SetData(float[] d, int offsetSamples)
         {
             Array.Copy(d, 0, data, offsetSamples, Math.Min(d.Length, data.Length - offsetSamples));
-            return true;
-        }
-        public bool GetData(float[] d, int offsetSamples)
-        {
-            Array.Copy(data, offsetSamples, d, 0, Math.Min(d.Length, data.Length - offsetSamples));
             return true;
         }
     }
