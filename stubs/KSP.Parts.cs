@@ -57,7 +57,6 @@ public class BaseField
     readonly FieldInfo field;
     readonly object host;
     public bool guiActive, guiActiveEditor;
-    public string guiName;
     public UI_Control uiControlEditor { get; }
     public UI_Control uiControlFlight { get; }
 
@@ -68,7 +67,6 @@ public class BaseField
         this.host = host;
         guiActive = attr.guiActive;
         guiActiveEditor = attr.guiActiveEditor;
-        guiName = attr.guiName ?? name;
         // Each call makes fresh attribute instances, so the editor and flight controls are separate.
         uiControlEditor = field.GetCustomAttribute<UI_Control>();
         uiControlFlight = field.GetCustomAttribute<UI_Control>();
@@ -117,9 +115,8 @@ public class BaseFieldList
 public class BaseEvent
 {
     public string guiName;
-    public bool guiActive, guiActiveEditor;
     readonly Action invoke;
-    internal BaseEvent(KSPEvent attr, Action invoke) { guiName = attr.guiName; guiActive = attr.guiActive; guiActiveEditor = attr.guiActiveEditor; this.invoke = invoke; }
+    internal BaseEvent(string guiName, Action invoke) { this.guiName = guiName; this.invoke = invoke; }
     /// <summary>The player pressing the event's button in the part menu.</summary>
     public void Invoke() => invoke();
 }
@@ -141,7 +138,7 @@ public class BaseEventList
         foreach (MethodInfo m in host.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
         {
             var attr = m.GetCustomAttribute<KSPEvent>();
-            if (attr != null) events[m.Name] = new BaseEvent(attr, () => m.Invoke(host, null));
+            if (attr != null) events[m.Name] = new BaseEvent(attr.guiName, () => m.Invoke(host, null));
         }
     }
     public BaseEvent this[string name] => events.TryGetValue(name, out BaseEvent e) ? e : null;

@@ -77,8 +77,6 @@ namespace BDNukes.Tests
                 if (m.moduleName == "BDModuleNuke") m.GetType().GetMethod("Detonate").Invoke(m, null);
         }
 
-        public static NukeCinematic Cinematic => Host.FindAll<NukeCinematic>().Find(c => c != null);
-
         /// <summary>A private field of a mod object, for what the mod keeps to itself.</summary>
         public static T Private<T>(object o, string field) =>
             (T)o.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(o);
