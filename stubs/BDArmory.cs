@@ -252,10 +252,10 @@ namespace BDArmory.Weapons
             WarheadSpecificUISetup();
         }
 
-        // Proximity: any part of another vessel, other than the one it came from, within range.
+        // Proximity, once off the vessel it came from: any part of another vessel, other than that one, within range.
         public override void OnFixedUpdate()
         {
-            if (!HighLogic.LoadedSceneIsFlight || hasDetonated || !Armed || detonationRange <= 0f || vessel == null) return;
+            if (!HighLogic.LoadedSceneIsFlight || hasDetonated || !Armed || detonationRange <= 0f || vessel == null || vessel == sourcevessel) return;
             foreach (Vessel v in FlightGlobals.VesselsLoaded)
             {
                 if (v == vessel || v == sourcevessel) continue;

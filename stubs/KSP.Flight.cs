@@ -175,7 +175,8 @@ public class Vessel : MonoBehaviour
     {
         parts.Remove(p);
         if (rootPart == p) rootPart = parts.Count > 0 ? parts[0] : null;
-        if (parts.Count == 0) { state = State.DEAD; Destroy(gameObject); }
+        // A vessel whose last part is gone dies at once and leaves the vessel lists.
+        if (parts.Count == 0) { state = State.DEAD; FlightGlobals.Vessels.Remove(this); Destroy(gameObject); }
     }
 
     double Ground(double lat, double lon, out bool water)

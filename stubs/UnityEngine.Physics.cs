@@ -64,7 +64,8 @@ namespace UnityEngine
         public float distance { get; internal set; }
     }
 
-    /// <summary>Collects forces and torques as accelerations; the vessel integrator applies them.</summary>
+    /// <summary>Collects forces and torques as accelerations (an impulse or velocity change as one spread
+    /// over the next fixed step); the vessel integrator applies them.</summary>
     public class Rigidbody : Component
     {
         public float mass { get; set; } = 1f;
@@ -78,8 +79,8 @@ namespace UnityEngine
             {
                 case ForceMode.Force: acceleration += force / mass; break;
                 case ForceMode.Acceleration: acceleration += force; break;
-                case ForceMode.Impulse: velocity += force / mass; break;
-                default: velocity += force; break;
+                case ForceMode.Impulse: acceleration += force / mass / Time.fixedDeltaTime; break;
+                default: acceleration += force / Time.fixedDeltaTime; break;
             }
         }
 
@@ -168,14 +169,17 @@ namespace UnityEngine
 
     public static class GUILayout
     {
+        const float LineHeight = 20f;
         static string rowLabel;
+        static int rows;
+        static bool inRow;
 
         internal static void BeginFrame() { Host.Drawn.Clear(); }
 
         public static GUILayoutOption Width(float width) => new GUILayoutOption();
         public static GUILayoutOption Height(float height) => new GUILayoutOption();
-        public static void BeginHorizontal(params GUILayoutOption[] options) { rowLabel = null; }
-        public static void EndHorizontal() { }
+        public static void BeginHorizontal(params GUILayoutOption[] options) { rowLabel = null; rows++; inRow = true; }
+        public static void EndHorizontal() { inRow = false; }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
         public static void Space(float pixels) { }
@@ -183,6 +187,7 @@ namespace UnityEngine
         public static void Label(string text, params GUILayoutOption[] options)
         {
             rowLabel ??= text;
+            Row();
             Host.Drawn.Add(new Host.Control("Label", text, null));
         }
 
@@ -195,20 +200,27 @@ namespace UnityEngine
         {
             for (int i = 0; i < texts.Length; i++)
                 if (Host.TakeInput("Toolbar", texts[i], out object _)) selected = i;
+            Row();
             Host.Drawn.Add(new Host.Control("Toolbar", string.Join("|", texts), selected));
             return selected;
         }
 
+        // The window grows to fit its rows of controls, a line height each, below the title.
         public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text)
         {
             Host.Drawn.Add(new Host.Control("Window", text, id));
+            rows = 1;
             func(id);
+            screenRect.height = Mathf.Max(screenRect.height, rows * LineHeight);
             return screenRect;
         }
+
+        static void Row() { if (!inRow) rows++; }
 
         static T Draw<T>(string kind, string label, T value)
         {
             if (Host.TakeInput(kind, label, out object input)) value = kind == "Button" ? (T)(object)true : (T)input;
+            Row();
             Host.Drawn.Add(new Host.Control(kind, label, value));
             return value;
         }

@@ -23,15 +23,15 @@ namespace BDNukes.Tests
         public void VacuumBurstsSendDebrisStraightAndSkipTheSuction()
         {
             Game.Flight();
-            foreach (double alt in new[] { 90000.0, 100.0 })
-            {
-                Vessel v = Game.Spawn("test.probe", 0, 0.01, alt);
-                v.HoldPhysics = true;
-            }
+            Vessel high = Game.Spawn("test.probe", 0, 0.01, 90000);
+            Game.Spawn("test.probe", 0, 0.01, 100).HoldPhysics = true;
             NukeFX fx = Blast(90000);
             NukeHitEvent hit = fx.Executed.First(e => e.Distance < 2000f);
             Assert.Equal(hit.Distance / 4000f, hit.TimeToImpact, 4);
             Assert.DoesNotContain(fx.Executed, e => e.IsNegativePressure);
+            // The 0.5 t probe keeps the whole push, 1000 × 20 kt / distance, with no pull after it.
+            Vector3 away = (high.transform.position - Game.At(0, 0, 90000)).normalized;
+            Assert.Equal(20000f / hit.Distance / 0.5f, Vector3.Dot(high.velocity, away), 1);
 
             fx = Blast(100);
             hit = fx.Executed.First(e => e.Distance < 2000f && !e.IsNegativePressure);
@@ -54,8 +54,12 @@ namespace BDNukes.Tests
             shielded.AddPart("test.armour", shielded.rootPart, new Vector3(0f, 3f, 0f));
             Vessel bare = Game.Spawn("test.probe", 0.1, 0, 100);
             Vector3 burst = Game.At(0, 0, 400);
-            Game.Explode(burst, emp: true, blastRadius: 500f);
-            Host.Step();
+            Part bomb = Game.Spawn("test.bomb", 0, 0, 400).rootPart;
+            PartModule nuke = bomb.Modules.First(m => m.moduleName == "BDModuleNuke");
+            nuke.Fields.SetValue("isEMP", true);
+            nuke.Fields.SetValue("thermalRadius", 500f);
+            Game.Detonate(bomb);
+            Host.Step(0.1f);
             float radius = 1000f * Mathf.Sqrt(20f);
             ModuleDrainEC near = shielded.rootPart.FindModuleImplementing<ModuleDrainEC>();
             ModuleDrainEC far = bare.rootPart.FindModuleImplementing<ModuleDrainEC>();

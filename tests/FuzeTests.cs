@@ -16,14 +16,17 @@ namespace BDNukes.Tests
             return (carrier, carrier.AddPart("test.bomb", carrier.rootPart, new Vector3(0f, -3f, 0f)));
         }
 
-        // Job 14: a released bomb airbursts at its height once armed; never while still on the carrier.
+        // Job 14: a released bomb airbursts at its height once armed; never while still on the carrier,
+        // though an escort flies within its proximity range.
         [Fact]
         public void ReleasedBombAirburstsAtItsHeightButNotOnTheCarrier()
         {
             Game.Flight();
             var (carrier, bomb) = Carried(2200);
+            Game.Spawn("test.pod", 0.03, 0, 2200, "Escort").HoldPhysics = true;
             var fuze = bomb.FindModuleImplementing<ModuleNukeFuze>();
             fuze.airburstAltitude = 1500f;
+            fuze.detonationRange = 500f;
             Host.Run(14f, 0.1f, () => { carrier.velocity = -(Vector3)carrier.upAxis * 60f; return false; });
             Assert.True(carrier.altitude - 100 < 1400);
             Assert.False(Burst);

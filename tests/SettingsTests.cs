@@ -83,7 +83,7 @@ namespace BDNukes.Tests
             Host.Step();
             Assert.DoesNotContain(Host.Drawn, c => c.Kind == "Window");
             button.SetTrue();
-            Event.current.mousePosition = new Vector2(300f, 95f);
+            Event.current.mousePosition = new Vector2(450f, 400f);
             Host.Step();
             Assert.Contains(Host.Drawn, c => c.Kind == "Window" && c.Text == "BDNukes");
             Assert.Contains(Host.Drawn, c => c.Kind == "Label" && c.Text == "  Val Kerman: 0 mSv (ok)");
