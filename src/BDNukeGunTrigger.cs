@@ -43,9 +43,9 @@ namespace BDNukes {
         }
 
         void OnDisable() {
-            // A disabled module stops its coroutine before it can release the counter, so it is
-            // released here.
-            if (firing) { firing = false; firingCount = Mathf.Max(0, firingCount - 1); }
+            // A disabled module stops its coroutine before it can release the counter and the
+            // weapon's hold, so they are released here.
+            if (firing) { firing = false; firingCount = Mathf.Max(0, firingCount - 1); if (weapon != null) holdFiring.SetValue(weapon, false); }
         }
 
         [KSPEvent(guiActive = true, guiActiveEditor = false, guiName = "Fire Nuclear Round")]

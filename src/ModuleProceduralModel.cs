@@ -505,10 +505,10 @@ namespace BDNukes {
                 Vector3 f1 = new Vector3(0f, 0f, zFront), b1 = new Vector3(0f, 0f, zBack);
                 Vector3 p1a = p1 + w + f1, p2a = p2 + w + f1, p2b = p2 + w + b1, p1b = p1 + w + b1;
                 Vector3 n1 = p1 - w + f1, n2 = p2 - w + f1, n2b = p2 - w + b1, n1b = p1 - w + b1;
-                Quad(v, n, uv, t, p1a, p2a, p2b, p1b);
-                Quad(v, n, uv, t, n1b, n2b, n2, n1);
-                Quad(v, n, uv, t, n1, n2, p2a, p1a);
-                Quad(v, n, uv, t, p1b, p2b, n2b, n1b);
+                Quad(v, n, uv, t, p1b, p2b, p2a, p1a);
+                Quad(v, n, uv, t, n1, n2, n2b, n1b);
+                Quad(v, n, uv, t, p1a, p2a, n2, n1);
+                Quad(v, n, uv, t, n1b, n2b, p2b, p1b);
             }
         }
 

@@ -83,6 +83,7 @@ namespace BDNukes
 
         private void Awake()
         {
+            DontDestroyOnLoad(gameObject);
             noiseSeed = Random.value * 100f;
             WindHeading = Random.Range(0f, 360f);
             white = Texture2D.whiteTexture;

@@ -324,7 +324,11 @@ namespace StandIn
         internal static void ActiveChanged(GameObject go, bool nowActive)
         {
             foreach (MonoBehaviour mb in go.GetComponentsInChildren<MonoBehaviour>(true))
+            {
                 if (mb.enabled && mb.gameObject.activeInHierarchy == nowActive) Send(mb, nowActive ? "OnEnable" : "OnDisable");
+                // Deactivating a GameObject stops its behaviours' coroutines.
+                if (!nowActive) coroutines.RemoveAll(c => c.owner == mb);
+            }
         }
 
         internal static void DestroyLater(Object o) { if (!pendingDestroy.Contains(o)) pendingDestroy.Add(o); }

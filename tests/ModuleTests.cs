@@ -167,6 +167,11 @@ namespace BDNukes.Tests
             Assert.Equal(3 * 17 + 18, body.vertices.Length);    // three rings and the aft cap; the pointed nose has none
             Assert.Equal(0.25f, body.bounds.extents.x, 3);
             Assert.NotNull(root.Find("Geometry").Find("Fins0"));
+            // The box shroud's panels between fins at 45° lie across the x axis; each side face points away from the panel.
+            Mesh box = root.Find("Geometry").Find("Fins1").GetComponent<MeshFilter>().sharedMesh;
+            for (int i = 0; i < box.vertices.Length; i++)
+                if (Mathf.Abs(box.normals[i].x) > 0.99f)
+                    Assert.True(box.normals[i].x * box.vertices[i].x * (Mathf.Abs(box.vertices[i].x) - 0.6f * Mathf.Cos(Mathf.PI / 4)) > 0f);
             Transform thrust = root.Find("thrustTransform");
             Assert.Equal(new Vector3(0, 0, -1.5f), thrust.localPosition);
             Assert.True(Vector3.Dot(thrust.forward, a.transform.forward) < -0.99f);
